@@ -1,0 +1,9 @@
+namespace TorraRel.ApiResponses
+{
+    public class VoidUserResource : IUserResource
+    {
+        public string myType { get; } = "VoidUserResource";
+
+        public VoidUserResource() { }
+    }
+}

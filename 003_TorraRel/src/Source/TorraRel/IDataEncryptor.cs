@@ -1,0 +1,9 @@
+namespace TorraRel
+{
+    internal interface IDataEncryptor
+    {
+        byte[] Encrypt(byte[] data);
+
+        byte[] Decrypt(byte[] data);
+    }
+}

@@ -1,0 +1,10 @@
+namespace TorraRel
+{
+    public enum LoginState
+    {
+        OK,
+        InvalidLoginPassword,
+        InvalidDevice,
+        NoLocalAuthenticationFiles
+    }
+}
