@@ -210,7 +210,7 @@ namespace WpfApp
                     LoginState = result,
                     UserAuthData = authData
                 };
-                if (result == LoginState.Logined)
+                if (result == LoginState.OK)
                 {
                     parent.BrisaNor = (BrisaNor.BrisaNor)parent.Api;
                     var siteInfo = parent.Api.GetUserId();
@@ -276,7 +276,7 @@ namespace WpfApp
 
             if (e.Result is AuthorizeResult authResult)
             {
-                if (authResult.LoginState == LoginState.Logined)
+                if (authResult.LoginState == LoginState.OK)
                 {
                     parent.LocalVideoProvider = new TorraRel.VideoDownloader.LocalVideoProvider(parent.Api.Token, parent.Api.UserId, commonAppData);
                     PreparingPlainVideoPath();
@@ -289,12 +289,12 @@ namespace WpfApp
 
                 if (!isAuthenticated)
                 {
-                    if (authResult.LoginState == LoginState.ConcurrentSessionsLimit)
+                    if (authResult.LoginState == LoginState.InvalidDevice)
                     {
                         MessageBox.Show($"لا يسمح لك بالدخول إلى حسابك من أكثر من جهازين");
                         return;
                     }
-                    if (authResult.LoginState == LoginState.UncorrectUsernameOrPassword)
+                    if (authResult.LoginState == LoginState.InvalidLoginPassword)
                     {
                         MessageBox.Show($"خطأ في اسم المستخدم أو كلمة المرور، يرجى إعادة المحاولة");
                         return;
@@ -352,14 +352,14 @@ namespace WpfApp
                 {
                     e.Result = new AuthorizeResult()
                     {
-                        LoginState = LoginState.CachedDataRequired
+                        LoginState = LoginState.NoLocalAuthenticationFiles
                     };
                 }
                 else
                 {
                     e.Result = new AuthorizeResult()
                     {
-                        LoginState = LoginState.Logined,
+                        LoginState = LoginState.OK,
                         UserAuthData = userAuthData
                     };
                     parent.Api = new LocalApi(parent.GeneralDataEncryptor, userAuthData.Token);
@@ -381,7 +381,7 @@ namespace WpfApp
             ConnectionModeTS.IsEnabled = true;
             if (e.Result is AuthorizeResult authResult)
             {
-                if (authResult.LoginState == LoginState.Logined)
+                if (authResult.LoginState == LoginState.OK)
                 {
                     parent.LocalVideoProvider = new TorraRel.VideoDownloader.LocalVideoProvider(parent.Api.Token, authResult.UserAuthData.UserId, commonAppData);
                     PreparingPlainVideoPath();
@@ -391,12 +391,12 @@ namespace WpfApp
                     parent.GoToVideosForm();
                     return;
                 }
-                if (authResult.LoginState == LoginState.UncorrectUsernameOrPassword)
+                if (authResult.LoginState == LoginState.InvalidLoginPassword)
                 {
                     MessageBox.Show($"خطأ في اسم المستخدم أو كلمة المرور، يرجى إعادة المحاولة أو عليك أن تُفعل الوضع الغير متصل ،  باتصالك منصة المثال عن طريق التطبيق");
                     return;
                 }
-                if (authResult.LoginState == LoginState.CachedDataRequired)
+                if (authResult.LoginState == LoginState.NoLocalAuthenticationFiles)
                 {
                     MessageBox.Show($"عليك أن تُفعل الوضع الغير متصل ،  باتصالك منصة المثال عن طريق التطبيق");
                     return;

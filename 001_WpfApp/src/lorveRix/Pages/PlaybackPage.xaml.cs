@@ -1,7 +1,6 @@
 using TorraRel;
 using TorraRel.ApiResponses;
 using ElmeNix.Pages;
-using ElmeNix.VideoPlayer;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

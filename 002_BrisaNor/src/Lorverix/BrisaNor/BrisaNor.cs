@@ -37,7 +37,7 @@ namespace BrisaNor
                 throw response.ErrorException;
             }
         }
-        private string BaseUrl { get; } = "https://www.learning-portal.example";
+        private string BaseUrl { get; } = Environment.GetEnvironmentVariable("LEARNING_PORTAL_URL") ?? "https://www.learning-portal.example";
         private string PathTokenPhp { get; } = "/wathiq/local/ws/token.php";
         private string PathServerPhp { get; } = "/wathiq/webservice/rest/server.php";
         private string AppId { get; } = "3";
@@ -124,7 +124,7 @@ namespace BrisaNor
                 }
                 else if (response.Data.errorcode.ToLowerInvariant().Contains("invalidlogin"))
                 {
-                    return LoginState.InvalidData;
+                    return LoginState.InvalidLoginPassword;
                 }
                 else
                 {
@@ -133,7 +133,7 @@ namespace BrisaNor
             }
 
             token = response.Data.token;
-            return LoginState.Logged;
+            return LoginState.OK;
         }
 
 

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace TorraRel.ApiResponses
+{
+    public class ApiResponseUserResources
+    {
+        public List<UserResource> resources { get; set; }
+    }
+}

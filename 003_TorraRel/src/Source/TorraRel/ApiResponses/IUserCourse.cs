@@ -1,0 +1,6 @@
+namespace TorraRel.ApiResponses
+{
+    public interface IUserCourse
+    {
+    }
+}
