@@ -1,5 +1,8 @@
+using System;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using TorraRel;
 using Xunit;
@@ -7,6 +10,13 @@ using static eWathiq.Tests.PortalFixture;
 
 namespace eWathiq.Tests
 {
+    // Not in parallel with other tests: one test points LEARNING_PORTAL_URL elsewhere for a moment.
+    [CollectionDefinition(nameof(BrisaNorTests), DisableParallelization = true)]
+    public class BrisaNorCollection
+    {
+    }
+
+    [Collection(nameof(BrisaNorTests))]
     public class BrisaNorTests
     {
         public BrisaNorTests()
@@ -36,6 +46,24 @@ namespace eWathiq.Tests
         public void GetToken_ThirdDevice_IsInvalidDevice()
         {
             Assert.Equal(LoginState.InvalidDevice, new BrisaNor.BrisaNor().GetToken("teacher", "Teacher#2026"));
+        }
+
+        [Fact]
+        public void GetToken_PortalUnreachable_Throws()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Environment.SetEnvironmentVariable("LEARNING_PORTAL_URL", $"http://127.0.0.1:{closedPort}");
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => new BrisaNor.BrisaNor().GetToken(Username, Password));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LEARNING_PORTAL_URL", Url);
+            }
         }
 
         [Fact]

@@ -124,6 +124,19 @@ namespace eWathiq.Tests
         }
 
         [Fact]
+        public async Task DownloadVideo_OfLessonWithoutVideo_RaisesDownloadFailed()
+        {
+            var pdfLesson = new UserResource { cmid = 5, course = 10, contentfiles = new List<UserResourceContentFile> { new UserResourceContentFile { mimetype = "application/pdf" } } };
+            var failed = new TaskCompletionSource<Exception>(TaskCreationOptions.RunContinuationsAsynchronously);
+            provider.DownloadFailed += (ex, r) => failed.TrySetResult(ex);
+            provider.DownloadCompleted += r => failed.TrySetResult(null);
+
+            provider.DownloadVideoAsync(pdfLesson, 0);
+
+            Assert.Equal("هذا الدرس لا يحتوي على أي ملفات الفيديو", (await failed.Task.WaitAsync(Timeout)).Message);
+        }
+
+        [Fact]
         public async Task DownloadVideo_WhileAnotherRuns_RaisesDownloadFailed()
         {
             Exception refusal = null;
