@@ -21,6 +21,7 @@ namespace eWathiq.Tests
         public LocalVideoProviderTests()
         {
             provider = new LocalVideoProvider(api.Token, api.UserId, folder);
+            Directory.CreateDirectory(provider.PlainVideoPath); // as LoginPage prepares it
             lessons = api.GetUserResources(10).resources;
         }
 

@@ -150,7 +150,6 @@ namespace TorraRel.VideoDownloader
             {
                 var data = encryptor.Decrypt(File.ReadAllBytes(GetFilePath(userResource.course, userResource.cmid, ".v")));
                 var plainPath = Path.Combine(PlainVideoPath, userResource.course + "-" + userResource.cmid + ".mp4");
-                Directory.CreateDirectory(PlainVideoPath);
                 if (!File.Exists(plainPath))
                 {
                     File.WriteAllBytes(plainPath, data);
