@@ -105,10 +105,10 @@ namespace LearningPortal
             switch (query["wsfunction"])
             {
                 case "core_webservice_get_site_info":
-                    return new { username = user.Username, fullname = user.Fullname, userid = user.Id, userpictureurl = FileUrl(baseUrl, user.Picture) };
+                    return new { fullname = user.Fullname, userid = user.Id, userpictureurl = FileUrl(baseUrl, user.Picture) };
                 case "core_enrol_get_users_courses":
                     var enrolled = data.Users.FirstOrDefault(u => u.Id.ToString() == query["userid"])?.Courses ?? new List<int>();
-                    return data.Courses.Where(c => enrolled.Contains(c.Id)).Select(c => new { id = c.Id, shortname = c.Shortname, fullname = c.Fullname });
+                    return data.Courses.Where(c => enrolled.Contains(c.Id)).Select(c => new { id = c.Id, fullname = c.Fullname });
                 case "local_ws_course_overview_file":
                     var ids = query.AllKeys.Where(k => k.StartsWith("courseids[")).Select(k => int.Parse(query[k])).ToList();
                     return data.Courses.Where(c => ids.Contains(c.Id)).Select(c => new { id = c.Id, filename = Path.GetFileName(c.Image), fileurl = FileUrl(baseUrl, c.Image) });
@@ -185,7 +185,6 @@ namespace LearningPortal
     public class Course
     {
         public int Id { get; set; }
-        public string Shortname { get; set; }
         public string Fullname { get; set; }
         public string Image { get; set; }
         public List<Resource> Resources { get; set; }
