@@ -23,6 +23,19 @@ namespace eWathiq.Tests
         }
 
         [Fact]
+        public void PortalToken_FitsTheRsaKeyOfData1()
+        {
+            // LoginPage: rsa.Encrypt(ObjectToByteArray(authData.Token), true) on the container's 1024-bit key
+            var token = "0123456789abcdef0123456789abcdef";
+            using (var rsa = System.Security.Cryptography.RSA.Create(1024))
+            {
+                var encrypted = rsa.Encrypt(ObjectToByteArray(token), System.Security.Cryptography.RSAEncryptionPadding.OaepSHA1);
+
+                Assert.Equal(token, ByteArrayToObject<string>(rsa.Decrypt(encrypted, System.Security.Cryptography.RSAEncryptionPadding.OaepSHA1)));
+            }
+        }
+
+        [Fact]
         public void LocalApi_AnswersFromTheFilesTheOnlineLoginSaved()
         {
             // written as LoginPage (data3.) and AllCoursesPage (courses.) write them

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
-using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
 
 namespace TorraRel
 {
@@ -27,7 +27,7 @@ namespace TorraRel
         {
             using (var stream = new MemoryStream())
             {
-                new DataContractSerializer(obj.GetType()).WriteObject(stream, obj);
+                new DataContractJsonSerializer(obj.GetType()).WriteObject(stream, obj);
                 return stream.ToArray();
             }
         }
@@ -36,7 +36,7 @@ namespace TorraRel
         {
             using (var stream = new MemoryStream(data))
             {
-                return (T)new DataContractSerializer(typeof(T)).ReadObject(stream);
+                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
             }
         }
 
