@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using TorraRel;
 using TorraRel.ApiResponses;
 using Xunit;
@@ -27,11 +28,11 @@ namespace eWathiq.Tests
         {
             // LoginPage: rsa.Encrypt(ObjectToByteArray(authData.Token), true) on the container's 1024-bit key
             var token = "0123456789abcdef0123456789abcdef";
-            using (var rsa = System.Security.Cryptography.RSA.Create(1024))
+            using (var rsa = RSA.Create(1024))
             {
-                var encrypted = rsa.Encrypt(ObjectToByteArray(token), System.Security.Cryptography.RSAEncryptionPadding.OaepSHA1);
+                var encrypted = rsa.Encrypt(ObjectToByteArray(token), RSAEncryptionPadding.OaepSHA1);
 
-                Assert.Equal(token, ByteArrayToObject<string>(rsa.Decrypt(encrypted, System.Security.Cryptography.RSAEncryptionPadding.OaepSHA1)));
+                Assert.Equal(token, ByteArrayToObject<string>(rsa.Decrypt(encrypted, RSAEncryptionPadding.OaepSHA1)));
             }
         }
 
