@@ -1,8 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using TorraRel;
 using Xunit;
@@ -10,7 +11,7 @@ using static eWathiq.Tests.PortalFixture;
 
 namespace eWathiq.Tests
 {
-    // Not in parallel with other tests: one test points LEARNING_PORTAL_URL elsewhere for a moment.
+    // Not in parallel with other tests: two tests point LEARNING_PORTAL_URL elsewhere for a moment.
     [CollectionDefinition(nameof(BrisaNorTests), DisableParallelization = true)]
     public class BrisaNorCollection
     {
@@ -51,11 +52,7 @@ namespace eWathiq.Tests
         [Fact]
         public void GetToken_PortalUnreachable_Throws()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Environment.SetEnvironmentVariable("LEARNING_PORTAL_URL", $"http://127.0.0.1:{closedPort}");
+            Environment.SetEnvironmentVariable("LEARNING_PORTAL_URL", $"http://127.0.0.1:{FreePort()}");
             try
             {
                 Assert.ThrowsAny<Exception>(() => new BrisaNor.BrisaNor().GetToken(Username, Password));
@@ -63,6 +60,41 @@ namespace eWathiq.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("LEARNING_PORTAL_URL", Url);
+            }
+        }
+
+        [Fact]
+        public async Task GetToken_SendsThePasswordInThePostBodyNotInTheUrl()
+        {
+            var portalUrl = $"http://127.0.0.1:{FreePort()}";
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(portalUrl + "/");
+                listener.Start();
+                var seen = listener.GetContextAsync().ContinueWith(call =>
+                {
+                    var context = call.Result;
+                    var request = (context.Request.HttpMethod, context.Request.RawUrl, new StreamReader(context.Request.InputStream).ReadToEnd());
+                    var answer = Encoding.UTF8.GetBytes("{\"token\":\"t\"}");
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                    return request;
+                });
+                Environment.SetEnvironmentVariable("LEARNING_PORTAL_URL", portalUrl);
+                try
+                {
+                    Assert.Equal(LoginState.OK, new BrisaNor.BrisaNor().GetToken(Username, Password));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("LEARNING_PORTAL_URL", Url);
+                }
+
+                var (method, url, body) = await seen;
+                Assert.Equal("POST", method);
+                Assert.DoesNotContain("password", url);
+                Assert.Contains("password=" + Uri.EscapeDataString(Password), body);
             }
         }
 
@@ -88,9 +120,10 @@ namespace eWathiq.Tests
 
             var courses = api.GetUserCourses();
 
-            Assert.Equal(new[] { 10, 11 }, courses.Select(c => c.id));
+            Assert.Equal(new[] { 10, 11, 12 }, courses.Select(c => c.id));
             Assert.Equal("مقدمة في البرمجة", courses[0].fullname);
-            Assert.All(courses, c =>
+            Assert.Null(courses[2].courseImage);
+            Assert.All(courses.Take(2), c =>
             {
                 Assert.StartsWith(Url + "/", c.courseImage);
                 Assert.EndsWith($"/{c.id}.png?token={api.Token}", c.courseImage);

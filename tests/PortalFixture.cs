@@ -17,17 +17,22 @@ namespace eWathiq.Tests
 
         private static readonly Lazy<string> url = new Lazy<string>(() =>
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var portalUrl = $"http://127.0.0.1:{port}";
+            var portalUrl = $"http://127.0.0.1:{FreePort()}";
             new Portal(AppContext.BaseDirectory).Start(portalUrl + "/");
             Environment.SetEnvironmentVariable("LEARNING_PORTAL_URL", portalUrl);
             return portalUrl;
         });
 
         public static string Url => url.Value;
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         public static byte[] PortalFile(string path) => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "files", path));
 

@@ -11,6 +11,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using System.Web;
 
 namespace LearningPortal
 {
@@ -54,7 +55,10 @@ namespace LearningPortal
 
         private void Handle(HttpListenerContext context)
         {
-            var query = context.Request.QueryString;
+            // Like Moodle, a call's parameters come from the query or from a POST form body alike.
+            var query = new NameValueCollection(context.Request.QueryString);
+            if (context.Request.HasEntityBody)
+                query.Add(HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream).ReadToEnd()));
             var path = context.Request.Url.AbsolutePath;
             var baseUrl = context.Request.Url.GetLeftPart(UriPartial.Authority);
             try
@@ -111,7 +115,13 @@ namespace LearningPortal
                     return data.Courses.Where(c => enrolled.Contains(c.Id)).Select(c => new { id = c.Id, fullname = c.Fullname });
                 case "local_ws_course_overview_file":
                     var ids = query.AllKeys.Where(k => k.StartsWith("courseids[")).Select(k => int.Parse(query[k])).ToList();
-                    return data.Courses.Where(c => ids.Contains(c.Id)).Select(c => new { id = c.Id, filename = Path.GetFileName(c.Image), fileurl = FileUrl(baseUrl, c.Image) });
+                    return data.Courses.Where(c => ids.Contains(c.Id) && c.Image != null).Select(c => new
+                    {
+                        id = c.Id,
+                        filename = Path.GetFileName(c.Image),
+                        fileurl = FileUrl(baseUrl, c.Image),
+                        timemodified = new DateTimeOffset(File.GetLastWriteTimeUtc(Path.Combine(filesDirectory, c.Image))).ToUnixTimeSeconds()
+                    });
                 case "mod_resource_get_resources":
                     var course = data.Courses.FirstOrDefault(c => c.Id.ToString() == query["courseid"] && user.Courses.Contains(c.Id));
                     var resources = (course?.Resources ?? new List<Resource>()).Select(r => new

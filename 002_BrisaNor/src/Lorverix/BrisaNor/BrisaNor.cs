@@ -98,9 +98,9 @@ namespace BrisaNor
 
         public LoginState GetToken(string username, string password)
         {
-            var request = new RestRequest(PathTokenPhp);
+            var request = new RestRequest(PathTokenPhp, Method.POST);
             request.AddQueryParameter("username", username);
-            request.AddQueryParameter("password", password);
+            request.AddParameter("password", password);
             request.AddQueryParameter("service", "moodle_mobile_app");            
             request.AddQueryParameter("uuid", SystemInfoProvider.GenerateUniqueHardwareID());            
             request.AddQueryParameter("appid", AppId);
@@ -173,7 +173,9 @@ namespace BrisaNor
                     request1.AddQueryParameter($"courseids[{i.ToString()}]", response.Data[i].id.ToString());
                     var response1 = client.Execute<List<object>>(request1);
                     int startIndex = response1.Content.IndexOf("\"fileurl\":\"");
-                    string result = response1.Content.Substring(startIndex + 10).Split('}')[0].Replace("\"", "").Replace("\\", "");              
+                    if (startIndex < 0)
+                        continue;
+                    string result = response1.Content.Substring(startIndex + 11).Split('"')[0].Replace("\\", "");              
                     response.Data[i].courseImage = $"{result}?token={token.ToString()}";
                 }
             }
