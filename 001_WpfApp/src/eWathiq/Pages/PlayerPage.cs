@@ -141,6 +141,7 @@ namespace WpfApp
                 PlayerElement.Stop();
             DisableButtons();
             e.Result = e.Argument;
+            e.Cancel = playerWorker.CancellationPending;
         }
 
         private void ChangeSource_Completed(object sender, RunWorkerCompletedEventArgs e)
@@ -148,7 +149,11 @@ namespace WpfApp
             try
             {
                 if (e.Cancelled)
+                {
+                    playerWorker.RunWorkerCompleted -= ChangeSource_Completed;
+                    changingSource = false;
                     ChangeSource(newSource, NeedPlayNow);
+                }
                 else
                 {
                     playerWorker.RunWorkerCompleted -= ChangeSource_Completed;

@@ -287,7 +287,7 @@ namespace WpfApp
                     return;
                 }
 
-                if (!isAuthenticated)
+                if (!isAuthenticated || authResult.LoginState != LoginState.InvalidLoginPassword)
                 {
                     if (authResult.LoginState == LoginState.InvalidDevice)
                     {

@@ -84,6 +84,11 @@ namespace WpfApp
         }
         private void VideosLoadingWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                MessageBox.Show("لا يمكن تحميل الدروس : " + e.Error.Message);
+                return;
+            }
             var traineeCourse = (ApiResponseUserResources)e.Result;
             var resources = traineeCourse.resources ?? new List<UserResource>();
             CourseResources = new ObservableCollection<IUserResource>(resources);

@@ -121,7 +121,10 @@ namespace WpfApp
 
         private void CoursesLoadingWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            Courses = new ObservableCollection<IUserCourse>((List<UserCourse>)e.Result);
+            if (e.Error != null)
+                System.Windows.MessageBox.Show("لا يمكن تحميل المقررات : " + e.Error.Message);
+            else
+                Courses = new ObservableCollection<IUserCourse>((List<UserCourse>)e.Result);
             loadingTextBox.Visibility = System.Windows.Visibility.Collapsed;
             progressBar.Visibility = System.Windows.Visibility.Collapsed;
             MigratingTextBox.Visibility = System.Windows.Visibility.Collapsed;
@@ -141,14 +144,16 @@ namespace WpfApp
         {
             var image = (BitmapImage)sender;
             var fileName = Path.GetFileName(image.UriSource.AbsolutePath);
+            var frozenImage = new WriteableBitmap(image);
+            frozenImage.Freeze();
 
             Task.Run(() =>
             {
-                var userCourse = listUserCourse.Find(us => Path.GetFileName(us.courseImage).Contains(fileName));
+                var userCourse = listUserCourse.Find(us => us.courseImage != null && Path.GetFileName(us.courseImage).Contains(fileName));
                 if (userCourse != null)
                 {
                     var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-                    encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(image));
+                    encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(frozenImage));
                     using (FileStream fs = new FileStream($"{commonAppData}\\{userCourse.id}.png", FileMode.Create))
                     {
                         encoder.Save(fs);
