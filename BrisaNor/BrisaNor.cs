@@ -169,14 +169,14 @@ namespace BrisaNor
                 }
                 else
                 {
-                    var request1 = GetRestRequestForServerPhp("local_ws_course_overview_file");
-                    request1.AddQueryParameter($"courseids[{i.ToString()}]", response.Data[i].id.ToString());
-                    var response1 = client.Execute<List<object>>(request1);
-                    int startIndex = response1.Content.IndexOf("\"fileurl\":\"");
+                    var imageRequest = GetRestRequestForServerPhp("local_ws_course_overview_file");
+                    imageRequest.AddQueryParameter($"courseids[{i.ToString()}]", response.Data[i].id.ToString());
+                    var imageResponse = client.Execute<List<object>>(imageRequest);
+                    int startIndex = imageResponse.Content.IndexOf("\"fileurl\":\"");
                     if (startIndex < 0)
                         continue;
-                    string result = response1.Content.Substring(startIndex + 11).Split('"')[0].Replace("\\", "");              
-                    response.Data[i].courseImage = $"{result}?token={token.ToString()}";
+                    string imageUrl = imageResponse.Content.Substring(startIndex + 11).Split('"')[0].Replace("\\", "");              
+                    response.Data[i].courseImage = $"{imageUrl}?token={token.ToString()}";
                 }
             }
 

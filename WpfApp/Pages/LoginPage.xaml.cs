@@ -132,21 +132,21 @@ namespace WpfApp
 
         private void TextBox_GotFocus(object sender, RoutedEventArgs e)
         {
-            var parent = (TextBox)e.Source;
-            if (parent.Text == "اسم مستخدم")
+            var textBox = (TextBox)e.Source;
+            if (textBox.Text == "اسم مستخدم")
             {
-                parent.Foreground = new SolidColorBrush(Colors.Black);
-                parent.Text = "";
+                textBox.Foreground = new SolidColorBrush(Colors.Black);
+                textBox.Text = "";
             }
         }
 
         private void TextBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            var parent = (TextBox)e.Source;
-            if (parent.Text == "")
+            var textBox = (TextBox)e.Source;
+            if (textBox.Text == "")
             {
-                parent.Foreground = new SolidColorBrush(Colors.Gray);
-                parent.Text = "اسم مستخدم";
+                textBox.Foreground = new SolidColorBrush(Colors.Gray);
+                textBox.Text = "اسم مستخدم";
 
             }
         }
@@ -239,9 +239,9 @@ namespace WpfApp
                                 foreach (var videoPath in Directory.GetFiles(commonAppData, "*.v"))
                                 {
                                     var courseLessonId = Path.GetFileNameWithoutExtension(videoPath);
-                                    var lessonId = ByteArrayToObject<LessonInfo>(File.ReadAllBytes(commonAppData + "\\" + courseLessonId + ".info")).UserId;
+                                    var lessonUserId = ByteArrayToObject<LessonInfo>(File.ReadAllBytes(commonAppData + "\\" + courseLessonId + ".info")).UserId;
 
-                                    if (lessonId == authData.UserId)
+                                    if (lessonUserId == authData.UserId)
                                     {
                                         var oldData = File.ReadAllBytes(videoPath);
 

@@ -114,9 +114,9 @@ namespace WpfApp
                 }
             }
             currentVideoIndex = 0;
-            var course = CourseResources[0] as UserResource;
-            if (course == null) return;
-            playerPage = new PlayerPage(MainPage, this, course);
+            var firstResource = CourseResources[0] as UserResource;
+            if (firstResource == null) return;
+            playerPage = new PlayerPage(MainPage, this, firstResource);
             PlayerFrame.Content = playerPage;
         }
 

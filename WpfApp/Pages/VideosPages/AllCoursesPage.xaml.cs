@@ -132,8 +132,8 @@ namespace WpfApp
 
         private void CourseItem_Click(object sender, MouseButtonEventArgs e)
         {
-            var parent = sender as ListViewItem;
-            if (!(parent.Content is UserCourse clickedCourse))
+            var item = sender as ListViewItem;
+            if (!(item.Content is UserCourse clickedCourse))
             {
                 return;
             }
