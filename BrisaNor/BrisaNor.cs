@@ -46,7 +46,7 @@ namespace BrisaNor
         private string Platform { get; } = Environment.OSVersion.Platform.ToString();
         private string Version { get; } = Environment.OSVersion.VersionString;
 
-        private string commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\lorveRix";
+        private string commonAppData = Helpers.CommonAppData;
 
         public string UserFullName
         {
@@ -170,13 +170,13 @@ namespace BrisaNor
                 else
                 {
                     var imageRequest = GetRestRequestForServerPhp("local_ws_course_overview_file");
-                    imageRequest.AddQueryParameter($"courseids[{i.ToString()}]", response.Data[i].id.ToString());
+                    imageRequest.AddQueryParameter($"courseids[{i}]", response.Data[i].id.ToString());
                     var imageResponse = client.Execute<List<object>>(imageRequest);
                     int startIndex = imageResponse.Content.IndexOf("\"fileurl\":\"");
                     if (startIndex < 0)
                         continue;
                     string imageUrl = imageResponse.Content.Substring(startIndex + 11).Split('"')[0].Replace("\\", "");              
-                    response.Data[i].courseImage = $"{imageUrl}?token={token.ToString()}";
+                    response.Data[i].courseImage = $"{imageUrl}?token={token}";
                 }
             }
 

@@ -344,9 +344,6 @@ namespace WpfApp
             try
             {
                 var userAuthData = (UserAuthData)e.Argument;
-                var cspParams = new CspParameters();
-                cspParams.KeyContainerName = "lorveRixKeyContainer";
-                var rsa = new RSACryptoServiceProvider(cspParams);
 
                 if (!isAuthenticated)
                 {

@@ -79,8 +79,7 @@ namespace WpfApp
                 CourseResources.Clear();
                 VideoDescription.Text = string.Empty;
             });
-            var traineeCourse = MainPage.Api.GetUserResources(courseId);
-            e.Result = traineeCourse;
+            e.Result = MainPage.Api.GetUserResources(courseId);
         }
         private void VideosLoadingWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {

@@ -75,8 +75,7 @@ namespace WpfApp
                 courseResources.Clear();
                 VideoDescription.Text = string.Empty;
             });
-            var list = LoadUserResources();
-            e.Result = list;
+            e.Result = LoadUserResources();
         }
 
         private List<UserResource> LoadUserResources()

@@ -22,9 +22,8 @@ namespace WpfApp
         }
         private async void ShowLoginForm()
         {
-            bool isAvailable = true;
             await Task.Delay(500);
-            await Task.Run(() => { isAvailable = Helpers.IsConnectedToInternet(); });
+            var isAvailable = await Task.Run(() => Helpers.IsConnectedToInternet());
             MainWindow.GoToLoginForm(isAvailable);
 
         }
